@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class Alert_Singin : MonoBehaviour
+{
+    private void Start()
+    {
+        gameObject.SetActive(false);
+    }
+    public void OnbtnPress()
+    {
+        
+        gameObject.SetActive(false);
+    }
+}
