@@ -30,7 +30,7 @@ public class Client : MonoBehaviour
             DontDestroyOnLoad(gameObject);
             taskpool = new Queue<JsonData>();
             isSignin = false;
-            client = new TcpClient("203.0.113.10", 8011);
+            client = new TcpClient(Environment.GetEnvironmentVariable("CHAT_SERVER_HOST") ?? "203.0.113.10", 8011);
             recvThread = new Thread(() => { MainReceive(); });
             isConnect = client.Connect();
             if (isConnect)
