@@ -53,7 +53,7 @@ public abstract class ClientTest : IDisposable
             Engine.Frame();
             Thread.Sleep(10);
         }
-        Assert.True(condition());
+        Assert.True(condition(), Host.Show());
     }
 
     public static void Frames(double seconds)
@@ -90,6 +90,17 @@ public abstract class ClientTest : IDisposable
         new Peer(account).Dispose();
         SignIn(account);
         return account;
+    }
+
+    public static int MyId => (int)Client.userData["id"];
+
+    // The peer asks this client's user, who accepts.
+    public static void Befriend(Peer peer, string myAccount)
+    {
+        peer.Send(Const.Act.ACT_ADDFA, new JsonObject { ["account"] = myAccount });
+        Until(() => Text("request/uname") == peer.name);
+        Click("request/btn_accept");
+        peer.Expect(Const.Act.ACT_ADDFB);
     }
 
     public void Dispose()
@@ -164,16 +175,16 @@ public class Peer : IDisposable
         socket.Send(buffer);
     }
 
-    // The next message of that act, skipping others.
-    public JsonObject Expect(Const.Act act, double seconds = 5)
+    // The next message of that act (with that text), skipping others.
+    public JsonObject Expect(Const.Act act, string text = null)
     {
         JsonObject found = null;
         ClientTest.Until(() =>
         {
             while (found == null && inbox.TryTake(out JsonObject msg))
-                found = (int)msg["act"] == (int)act ? msg : null;
+                found = (int)msg["act"] == (int)act && (text == null || (string)msg["text"] == text) ? msg : null;
             return found != null;
-        }, seconds);
+        });
         return found;
     }
 

@@ -367,7 +367,7 @@ public class Client : MonoBehaviour
         if (!ChatView.self.gameObject.activeSelf || !ChatView.self.isRoom || ChatView.self.id != rid)
         {
             Siderbar.self.rooms[rid].MessageHint();
-            Siderbar.self.rooms[rid].text.text = json["text"].ToString();
+            Siderbar.self.rooms[rid].text.text = Const.Getname(sender) + " : " + json["text"].ToString();
             return;
         }
         //status: current is chat

@@ -157,8 +157,7 @@ public class ChatView : MonoBehaviour
             if(i == 0)
             {
                 member.SetAdmin();
-                if(member.id == (int)Client.userData["id"])
-                    InformationBox.self.isAdmin = true;
+                InformationBox.self.isAdmin = member.id == (int)Client.userData["id"];
             }
         }
     }

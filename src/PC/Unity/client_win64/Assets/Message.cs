@@ -112,6 +112,7 @@ public class Message : MonoBehaviour
         {
             if(!ChatView.self.gameObject.activeSelf)
             {
+                ChatView.self.FlushAllView();
                 ChatView.self.gameObject.SetActive(true);
             }
             return;

@@ -38,7 +38,6 @@ public class OneChat : MonoBehaviour
     {
         ChatView.self.information.SetActive(true);
         InformationBox.self.isFri = Client.userData["friList"].ContainsKey(id.ToString());
-        InformationBox.self.isAdmin = true;
         InformationBox.self.id = id;
         InformationBox.self.Init();
     }
