@@ -18,6 +18,8 @@ public static class Host
     {
         Register();
         SceneManager.LoadScene(0);
+        Engine.Frame();
+        Engine.Frame();
         var lines = new BlockingCollection<string>();
         new Thread(() =>
         {
