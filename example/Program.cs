@@ -41,11 +41,11 @@ public static class Host
                     "toggle" when w.Length > 1 => Toggle(w[1]),
                     "click" when w.Length > 1 => Click(w[1], n),
                     "key" when w.Length > 1 => Key(w[1]),
-                    "wait" when w.Length > 1 => Wait(double.Parse(w[1]), ref resume),
+                    "wait" when w.Length > 1 && double.TryParse(w[1], out double s) => Wait(s, ref resume),
                     "show" => Show(),
                     "quit" => null,
                     "" => "",
-                    _ => "actions: type NAME TEXT | toggle NAME | click NAME [N] | key tab|enter | wait SECONDS | show | quit",
+                    _ => "actions: type NAME TEXT | toggle NAME | click NAME [N] | key tab|enter | wait SECONDS | show | quit\n",
                 };
                 if (said == null)
                     Environment.Exit(0);
@@ -88,7 +88,7 @@ public static class Host
         signin.signupForm = signup.gameObject;
         signin.alertform = Make("signin_failed");
         Text("text", signin.alertform, "登录失败：账号或密码错误");
-        Button("btn_ok", signin.alertform, signin.alertform.AddComponent<Alert_Singin>().OnbtnPress);
+        Button("btn_ok", signin.alertform, signin.alertform.AddComponent<Alert_Signin>().OnbtnPress);
 
         signup.account = Field("account", signup, signup.OnAccountSelect, signup.OnAccountDesSelect);
         signup.nickname = Field("nickname", signup, signup.OnNicknameSelect, signup.OnNicknameDesSelect);

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class Alert_Singin : MonoBehaviour
+public class Alert_Signin : MonoBehaviour
 {
     private void Start()
     {
