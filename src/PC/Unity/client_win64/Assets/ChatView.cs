@@ -73,12 +73,12 @@ public class ChatView : MonoBehaviour
 
         if(isRoom)
         {
-            json["act"] = 9;
+            json["act"] = (int)Const.Act.ACT_CHATR;
             json["name"] = Client.userData["name"];
             Client.WriteMessage(json.ToJson());
         }else
         {
-            json["act"] = 2;
+            json["act"] = (int)Const.Act.ACT_CHATF;
             Client.WriteMessage(json.ToJson());
             Client.LogMessage(id,0,inputField.text,false);
 

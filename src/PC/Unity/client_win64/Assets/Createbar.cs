@@ -37,7 +37,7 @@ public class Createbar : MonoBehaviour
         if(inputField.text == "") return;
 
         JsonData json = new JsonData();
-        json["act"] = 21;
+        json["act"] = (int)Const.Act.ACT_CREATER;
         json["name"] = inputField.text;
         Client.WriteMessage(json.ToJson());
 

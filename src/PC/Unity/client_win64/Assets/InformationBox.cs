@@ -67,7 +67,7 @@ public class InformationBox : MonoBehaviour
     {
         resboard.SetActive(true);
         JsonData json = new JsonData();
-        json["act"] = 7;
+        json["act"] = (int)Const.Act.ACT_REMOVEF;
         json["id"] = id;
         Client.WriteMessage(json.ToJson());
     }
@@ -77,7 +77,7 @@ public class InformationBox : MonoBehaviour
         if(!ChatView.self.isRoom) return;
         resboard.SetActive(true);
         JsonData json = new JsonData();
-        json["act"] = 23;
+        json["act"] = (int)Const.Act.ACT_DELROOM;
         json["rid"] = ChatView.self.id;
         Client.WriteMessage(json.ToJson());
     }
@@ -86,7 +86,7 @@ public class InformationBox : MonoBehaviour
     {
         resboard.SetActive(true);
         JsonData json = new JsonData();
-        json["act"] = 22;
+        json["act"] = (int)Const.Act.ACT_REMOVEM;
         json["uid"] = id;
         json["rid"] = ChatView.self.id;
         Client.WriteMessage(json.ToJson());

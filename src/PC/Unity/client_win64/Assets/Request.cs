@@ -35,7 +35,7 @@ public class Request : MonoBehaviour
             json["fri"].Remove(uid.ToString());
 
             JsonData msg = new JsonData();
-            msg["act"] = 6;
+            msg["act"] = (int)Const.Act.ACT_ADDFB;
             msg["id"] = uid;
             Client.WriteMessage(msg.ToJson());
 
@@ -57,7 +57,7 @@ public class Request : MonoBehaviour
             }
 
             JsonData msg = new JsonData();
-            msg["act"] = 18;
+            msg["act"] = (int)Const.Act.ACT_ADDRB;
             msg["uid"] = uid;
             msg["rid"] = rid;
             Client.WriteMessage(msg.ToJson());

@@ -38,7 +38,7 @@ public class Searchbar : MonoBehaviour
         if(inputField.text == "") return;
 
         JsonData json = new JsonData();
-        json["act"] = 5;
+        json["act"] = (int)Const.Act.ACT_ADDFA;
         json["account"] = inputField.text;
         Client.WriteMessage(json.ToJson());
 
@@ -58,7 +58,7 @@ public class Searchbar : MonoBehaviour
         }
 
         JsonData json = new JsonData();
-        json["act"] = 17;
+        json["act"] = (int)Const.Act.ACT_ADDRA;
         json["rid"] = int.Parse(inputField.text);
         Client.WriteMessage(json.ToJson());
 

@@ -147,7 +147,7 @@ public class Signup : MonoBehaviour
         if(!btn_signup.interactable) return;
 
         JsonData json = new JsonData();
-        json["act"] = 0;
+        json["act"] = (int)Const.Act.ACT_SIGNUP;
         json["account"] = account.text;
         json["name"] = nickname.text;
         json["password"] = password.text;
