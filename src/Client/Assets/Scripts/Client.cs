@@ -554,7 +554,7 @@ public class Client : MonoBehaviour
         {
             return -1;
         }
-        len = IPAddress.NetworkToHostOrder((BitConverter.ToInt32(buffer, 0)));
+        len = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(buffer, 0));
         print("len :" + len.ToString());
         if (len == 0 || len >= 65535)
         {

@@ -31,7 +31,7 @@ public class Signin : MonoBehaviour
 
         regex = new Regex("^[`|~|!|@|#|$|%|^|&|*|(|)|_|\\-|=|+|\\||\\\\"+
             "|/|,|.|?|'| \" |:|;|\\{|\\[|\\]|\\}|<|>|a-zA-Z0-9_]*$");
-        remember.isOn = PlayerPrefs.GetInt("save_remember", 0) > 0 ? true : false;
+        remember.isOn = PlayerPrefs.GetInt("save_remember", 0) > 0;
         account.text = PlayerPrefs.GetString("save_account", "");
         if (remember.isOn)
             password.text = PlayerPrefs.GetString("save_password", "");

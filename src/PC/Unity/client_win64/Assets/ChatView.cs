@@ -134,7 +134,7 @@ public class ChatView : MonoBehaviour
 
         Instantiate(roomMessage,memberContent.transform);
 
-        if(!((JsonData)Client.userData["memberList"]).ContainsKey(id.ToString()))
+        if(!Client.userData["memberList"].ContainsKey(id.ToString()))
         {
             Client.GetMember(id);
         }else

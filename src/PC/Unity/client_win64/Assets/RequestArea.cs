@@ -15,8 +15,7 @@ public class RequestArea : MonoBehaviour
     void Start()
     {
         self = this;
-        JsonData json;
-        json = Const.GetRequest();
+        JsonData json = Const.GetRequest();
 
         IDictionary dict = (IDictionary)json["fri"];
         foreach(string key in dict.Keys)
@@ -50,7 +49,7 @@ public class RequestArea : MonoBehaviour
         Request request = Instantiate(this.request,content.transform).GetComponent<Request>();
         request.uid = uid;
         request.rid = rid;
-        request.uname.text = name; ;
+        request.uname.text = name;
         request.isRoom = isRoom;
         request.gameObject.transform.SetAsFirstSibling();
         request.transform.SetAsFirstSibling();
@@ -77,7 +76,7 @@ public class RequestArea : MonoBehaviour
         Request request = Instantiate(this.request,content.transform).GetComponent<Request>();
         request.uid = uid;
         request.rid = rid;
-        request.uname.text = name; ;
+        request.uname.text = name;
         request.isRoom = isRoom;
         request.gameObject.transform.SetAsFirstSibling();
         request.transform.SetAsFirstSibling();
@@ -90,11 +89,10 @@ public class RequestArea : MonoBehaviour
         }else
         {
             request.text.text = "申请加入群  " + Siderbar.self.rooms[rid].uname.text;
-            JsonData tmp = json["room"];
-            JsonData tmp1 = new JsonData();
-            tmp1.Add(uid);
-            tmp1.Add(rid);
-            tmp.Add(tmp1);
+            JsonData pair = new JsonData();
+            pair.Add(uid);
+            pair.Add(rid);
+            json["room"].Add(pair);
         }
 
         Const.SetRequest(json);
