@@ -72,10 +72,10 @@ public class Client : MonoBehaviour
                     RecvMessageByFriend(ref json);
                     break;
                 case Const.Act.ACT_ACKSIGNUP:
-                    ACKSginup(ref json);
+                    ACKSignup(ref json);
                     break;
                 case Const.Act.ACT_ACKSIGNIN:
-                    ACKSginin(ref json);
+                    ACKSignin(ref json);
                     break;
                 case Const.Act.ACT_ADDFA:
                     AddFriendA(ref json);
@@ -149,7 +149,7 @@ public class Client : MonoBehaviour
         WriteMessage(json.ToJson());
     }
 
-    void ACKSginin(ref JsonData json)
+    void ACKSignin(ref JsonData json)
     {
         if ((bool)json["state"])
         {
@@ -177,7 +177,7 @@ public class Client : MonoBehaviour
             Signin.self.SigninFailed();
         }
     }
-    void ACKSginup(ref JsonData json)
+    void ACKSignup(ref JsonData json)
     {
         if ((bool)json["state"])
         {

@@ -19,7 +19,7 @@ public class Signin : MonoBehaviour
 
     public int selectidx;
     Regex regex;
-    bool isLeagal;
+    bool isLegal;
 
     void Start()
     {
@@ -75,18 +75,18 @@ public class Signin : MonoBehaviour
     }
     void UpdateUI()
     {
-        isLeagal = true;
+        isLegal = true;
         //security
         if (account.text.Length * password.text.Length == 0 || account.text.Length >20||
             !regex.IsMatch(password.text) || !regex.IsMatch(account.text))
         {
-            isLeagal = false;
+            isLegal = false;
         }
 
         alerta.gameObject.SetActive(false);
         alertb.gameObject.SetActive(false);
 
-        if (!isLeagal)//illegal
+        if (!isLegal)//illegal
         {
             btn_signin.interactable = false;
             if (account.text.Length > 20)

@@ -22,7 +22,7 @@ public class Signup : MonoBehaviour
     public int selectidx;
 
     Regex regex;
-    bool isLeagal;
+    bool isLegal;
 
     // Start is called before the first frame update
     void Start()
@@ -43,17 +43,17 @@ public class Signup : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        isLeagal = true;
+        isLegal = true;
         
         if(account.text.Length * password.text.Length * nickname.text.Length == 0)
         {
-            isLeagal = false;
+            isLegal = false;
         }else if(account.text.Length > 20 || password.text.Length < 8 || password.text.Length > 20 || nickname.text.Length > 15)
         {
-            isLeagal = false;
+            isLegal = false;
         }else if(!regex.IsMatch(password.text) || !regex.IsMatch(account.text))
         {
-            isLeagal = false;
+            isLegal = false;
         }
 
         UpdateUI();
@@ -95,7 +95,7 @@ public class Signup : MonoBehaviour
         alertb.gameObject.SetActive(false);
         alertc.gameObject.SetActive(false);
 
-        if(!isLeagal)
+        if(!isLegal)
         {
             btn_signup.interactable = false;
             if(account.text.Length > 20)
