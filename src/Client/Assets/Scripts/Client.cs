@@ -414,7 +414,7 @@ public class Client : MonoBehaviour
     }
 
 
-    public static void memset(byte[] target, byte[] source, int offset, int size)
+    public static void memcpy(byte[] target, byte[] source, int offset, int size)
     {
         offset = Mathf.Min(offset, target.Length - 1);
         size = Mathf.Min(size, Mathf.Min(source.Length, target.Length - offset));
@@ -466,8 +466,8 @@ public class Client : MonoBehaviour
         byte[] buffer = new byte[65535];
         int len = Encoding.UTF8.GetByteCount(json);
         print("write : " + len.ToString() + " bytes");
-        memset(buffer, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(len)), 0, 12);/*copy head*/
-        memset(buffer, Encoding.UTF8.GetBytes(json), 12, len);/*copy body*/
+        memcpy(buffer, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(len)), 0, 12);/*copy head*/
+        memcpy(buffer, Encoding.UTF8.GetBytes(json), 12, len);/*copy body*/
 
         bool res = client.Write(buffer, len + 12);
         if (!res)
@@ -526,8 +526,8 @@ public class Client : MonoBehaviour
         print("do recv");
         while (true)
         {
-            JsonData tmp = new JsonData();
-            int ret = ReadOneMessage(buffer, ref tmp);
+            JsonData json = new JsonData();
+            int ret = ReadOneMessage(buffer, ref json);
             if (ret == -1)
             {
                 isConnect = false;
@@ -539,7 +539,7 @@ public class Client : MonoBehaviour
                 isConnect = true;
                 if (ret == 1)continue;
             }
-            AddTask(tmp);
+            AddTask(json);
         }
     }
     int ReadOneMessage(byte[] buffer, ref JsonData json)
@@ -586,11 +586,11 @@ public class Client : MonoBehaviour
     }
     void printHead(byte[] buffer)
     {
-        string a = "";
+        string head = "";
         for (int i = 0; i < 12; i++)
         {
-            a += buffer[i].ToString() + " ";
+            head += buffer[i].ToString() + " ";
         }
-        print("head : " + a);
+        print("head : " + head);
     }
 }
